@@ -19,14 +19,16 @@ namespace Microsoft.Web.WebView2.Core
         public string UserDataFolder { get; private set; }
 
         // The runtime is browserExecutableFolder, else WEBVIEW2_BROWSER_EXECUTABLE_FOLDER; none
-        // given stands for the installed runtime.
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
+        // given stands for the installed runtime. Like the runtime, it completes after the caller
+        // has returned to its message loop.
+        public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
         {
+            await Task.Yield();
             string runtime = browserExecutableFolder ?? Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
             if (!string.IsNullOrEmpty(runtime) && !Directory.Exists(runtime))
                 throw new WebView2RuntimeNotFoundException("No WebView2 runtime in " + runtime);
             if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return new CoreWebView2Environment { UserDataFolder = userDataFolder };
         }
     }
 
