@@ -104,7 +104,7 @@ namespace RennoRia
             }
         }
 
-        private static bool IsAllowed(string uri)
+        internal static bool IsAllowed(string uri)
         {
             try
             {
@@ -145,7 +145,7 @@ namespace RennoRia
             child.Show(this);
         }
 
-        private static void OpenExternal(string uri)
+        internal static void OpenExternal(string uri)
         {
             try
             {
@@ -207,6 +207,16 @@ namespace RennoRia
             {
                 await _web.EnsureCoreWebView2Async(env);
                 var core = _web.CoreWebView2;
+                // The same allow-list as the main window: pages and pop-ups on other hosts go to
+                // the default browser, not into this window with the shared profile.
+                core.NavigationStarting += (s2, e2) =>
+                {
+                    if (!MainForm.IsAllowed(e2.Uri)) { e2.Cancel = true; MainForm.OpenExternal(e2.Uri); }
+                };
+                core.NewWindowRequested += (s2, e2) =>
+                {
+                    if (!MainForm.IsAllowed(e2.Uri)) { e2.Handled = true; MainForm.OpenExternal(e2.Uri); }
+                };
                 core.DocumentTitleChanged += (s2, e2) =>
                 {
                     string t = _web.CoreWebView2.DocumentTitle;

@@ -145,6 +145,9 @@ public class JobTests : IDisposable
         Assert.Equal(Start + "/report", Core(child).Source);
         Core(child).SetDocumentTitle("Report");
         Assert.Equal("Report", child.Text);
+        Core(child).Navigate("https://other.example/");
+        Assert.Equal(Start + "/report", Core(child).Source);
+        Assert.True(Core(child).OpenWindow("https://other.example/").Handled);
 
         request = core.OpenWindow("https://other.example/");
         Assert.True(request.Handled);
